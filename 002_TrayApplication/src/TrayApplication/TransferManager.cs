@@ -185,7 +185,7 @@ namespace TrayApplication
             string s = "";
             // The help file is looked for in the directory passed to SendFile, so help only opens
             // after a send has set _dirPath.
-            if (_dirPath != "")
+            if (!string.IsNullOrEmpty(_dirPath))
             {
                 s = _dirPath;
                 HtmlHelp(handle, s + "\\AIMOutputHelp.chm", 0, 0);
@@ -468,6 +468,9 @@ namespace TrayApplication
             if (disposing && components != null)
             {
                 components.Dispose();
+                // Mono's NotifyIcon does not join the container it is given, so it is taken down
+                // here; left to its finalizer, it hangs or crashes the exit.
+                trayIcon.Dispose();
             }
             base.Dispose(disposing);
             return;

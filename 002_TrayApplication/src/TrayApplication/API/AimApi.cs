@@ -1,9 +1,7 @@
 using AccCoreLib;
-using CommonUtilAssembly.Util;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using TrayApplication.Diagnostics;
 
 namespace TrayApplication.API
 {
@@ -76,6 +74,46 @@ namespace TrayApplication.API
 			// matching the lock applied on sign-on in session_OnStateChange.
 			if (oldInstance != null && prop == AccInstanceProp.ACCINP_ISCOLLECTOR && ((Array)this._session.OtherInstances).Length == 0)
 				session.set_Property(AccSessionProp.ACCSSP_LOCKED, (object)"true");
+		}
+
+		/// <summary>
+		/// Signs on silently with the user name and password stored in the settings.
+		/// </summary>
+		public bool LogIn()
+		{
+			return this.LogIn(this._settings.UserName, this._settings.Password);
+		}
+
+		/// <summary>
+		/// Starts the sign-on; the result comes later through session_OnStateChange, and the
+		/// contact picker opens when the buddy list arrives. False when the library refuses at once.
+		/// </summary>
+		public bool LogIn(string UserName, string Password)
+		{
+			this._settings.UserName = UserName;
+			this._settings.Password = Password;
+			try
+			{
+				if (this._session == null)
+				{
+					// AccCreateSession (acccore.dll) cannot load here; the stand-in library makes the session.
+					this._session = new AccSession();
+					this._session.OnStateChange += this.session_OnStateChange;
+					this._session.OnBuddyListChange += this.session_OnBuddyListChange;
+					this._session.OnSecStateChange += this.session_OnSecStateChange;
+					this._session.OnFileXferProgress += this.session_OnFileXferProgress;
+					this._session.OnFileXferComplete += this.session_OnFileXferComplete;
+					this._session.OnInstanceChange += this.session_OnInstanceChange;
+				}
+				this._callContactFunc = true;
+				this._session.Identity = UserName;
+				this._session.SignOn(Password);
+				return true;
+			}
+			catch (COMException)
+			{
+				return false;
+			}
 		}
 
 		public void LogOut()

@@ -129,11 +129,11 @@ namespace TrayApplication.FormObjects
 			ImageList imageList = new ImageList();
 			// These images must stay in this order, because the node image indices below are
 			// positions in this list.
-			imageList.Images.Add(Image.FromFile(string.Concat(_packageDir, "\\BuddyOnline.ico")));
-			imageList.Images.Add(Image.FromFile(string.Concat(_packageDir, "\\BuddyAwayMsg.ico")));
-			imageList.Images.Add(Image.FromFile(string.Concat(_packageDir, "\\BuddyOffline.ico")));
-			imageList.Images.Add(Image.FromFile(string.Concat(_packageDir, "\\BuddyIdle.ico")));
-			imageList.Images.Add(Image.FromFile(string.Concat(_packageDir, "\\Unkown.ico")));
+			imageList.Images.Add(Image.FromFile(Path.Combine(_packageDir, "BuddyOnline.ico")));
+			imageList.Images.Add(Image.FromFile(Path.Combine(_packageDir, "BuddyAwayMsg.ico")));
+			imageList.Images.Add(Image.FromFile(Path.Combine(_packageDir, "BuddyOffline.ico")));
+			imageList.Images.Add(Image.FromFile(Path.Combine(_packageDir, "BuddyIdle.ico")));
+			imageList.Images.Add(Image.FromFile(Path.Combine(_packageDir, "Unkown.ico")));
 			tv_BuddyList.ImageList = imageList;
 			List<string> groups;
 			// If groups or contacts cannot be fetched, the dialog closes without OK, which deletes
