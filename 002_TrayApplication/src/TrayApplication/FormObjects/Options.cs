@@ -52,10 +52,10 @@ namespace TrayApplication.FormObjects
 			lbl_ImageNumber.AutoSize = true;
 			lbl_ImageNumber.Location = new Point(9, 42);
 			lbl_ImageNumber.Text = "Next capture number:";
-			num_ImageNumber.Location = new Point(130, 40);
+			num_ImageNumber.Location = new Point(140, 40);
 			num_ImageNumber.Maximum = int.MaxValue;
 			num_ImageNumber.Name = "num_ImageNumber";
-			num_ImageNumber.Size = new Size(98, 20);
+			num_ImageNumber.Size = new Size(88, 20);
 			num_ImageNumber.TabIndex = 1;
 			btn_OK.Location = new Point(103, 72);
 			btn_OK.Name = "btn_OK";
