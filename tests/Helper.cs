@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -77,8 +78,19 @@ namespace Tests
 				{
 					failure = e;
 				}
-				if (!ended)
+				// A dialog left open keeps the helper from closing, so each is closed first.
+				for (int i = 0; i < 20 && !ended; i++)
+				{
+					try
+					{
+						UI(() => Application.OpenForms.Cast<Form>().Where(f => f != Program.FrmTransferManager).ToList().ForEach(f => f.Close()));
+					}
+					catch (Exception)
+					{
+					}
 					Program.HandOver(new[] { "close" }, 1000);
+					Thread.Sleep(500);
+				}
 			});
 			driver.Start();
 			Program.Main(args);
