@@ -10,7 +10,7 @@ all:
 
 test: all
 	$(XBUILD) tests/Tests.csproj
-	cd tests/bin && MONO_IOMAP=all LD_LIBRARY_PATH=../../bin nunit-console -nologo Tests.dll > nunit.log; rc=$$?; cat nunit.log; \
+	@cd tests/bin && MONO_IOMAP=all LD_LIBRARY_PATH=../../bin timeout 900 nunit-console -nologo Tests.dll > nunit.log; rc=$$?; cat nunit.log; \
 	sed -n 's/^Tests run: \([0-9]*\), Errors: \([0-9]*\), Failures: \([0-9]*\).*/\1 \2 \3/p' nunit.log | \
 	awk '{ print $$1 - $$2 - $$3 " passed, " $$2 + $$3 " failed" }'; exit $$rc
 
