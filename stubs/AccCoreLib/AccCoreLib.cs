@@ -187,6 +187,7 @@ namespace AccCoreLib
 			private const int Chunks = 4;
 			private readonly string _source;
 			private readonly string _target;
+			private byte[] _data;
 			private long _soFar;
 
 			public FileXfer(string source, string inbox)
@@ -198,24 +199,24 @@ namespace AccCoreLib
 			// Appends the next chunk to the target; false once the whole file is there.
 			public bool CopyChunk()
 			{
-				byte[] data = File.ReadAllBytes(_source);
-				if (_soFar == 0)
+				if (_data == null)
 				{
+					_data = File.ReadAllBytes(_source);
 					Directory.CreateDirectory(Path.GetDirectoryName(_target));
 					File.WriteAllBytes(_target, new byte[0]);
 				}
-				if (_soFar >= data.Length)
+				if (_soFar >= _data.Length)
 					return false;
-				int size = (int)Math.Min(data.Length - _soFar, data.Length / Chunks + 1);
+				int size = (int)Math.Min(_data.Length - _soFar, _data.Length / Chunks + 1);
 				using (var stream = new FileStream(_target, FileMode.Append))
-					stream.Write(data, (int)_soFar, size);
+					stream.Write(_data, (int)_soFar, size);
 				_soFar += size;
 				return true;
 			}
 
 			public object get_Property(AccFileXferProp Property)
 			{
-				return Property == AccFileXferProp.ACCFXP_SOFAR ? (decimal)_soFar : (decimal)new FileInfo(_source).Length;
+				return Property == AccFileXferProp.ACCFXP_SOFAR ? (decimal)_soFar : (decimal)_data.Length;
 			}
 		}
 
