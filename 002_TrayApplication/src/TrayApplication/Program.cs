@@ -20,6 +20,8 @@ namespace TrayApplication
 
 		private static NamedPipeServerStream _pipe;
 
+		private static readonly object PipeLock = new object();
+
 		[STAThread]
 		public static void Main(string[] args)
 		{
@@ -39,7 +41,7 @@ namespace TrayApplication
 			Pass(args);
 			Application.Run();
 			// Stops listening, so that a later launch starts a helper of its own.
-			lock (PipeName)
+			lock (PipeLock)
 			{
 				if (_pipe != null)
 				{
@@ -80,7 +82,7 @@ namespace TrayApplication
 			{
 				while (true)
 				{
-					lock (PipeName)
+					lock (PipeLock)
 					{
 						if (((Form)manager).IsDisposed)
 						{
