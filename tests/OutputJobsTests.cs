@@ -97,6 +97,21 @@ namespace Tests
 		}
 
 		[Test]
+		public void J9_SendFromAPackageFolderEndingInABackslashReachesTheRunningHelper()
+		{
+			Network();
+			new AolIMSettings { PreferenceDirectory = _prefs, RememberMe = true, UserName = "me", Password = "secret" }.WriteXmlSettings();
+			// The "." keeps the helper's own folder as the one Mono loads its libraries from.
+			_package = Package + ".\\";
+			Run(() =>
+			{
+				Load().SelectOutputMenuItem("0");
+				BuddySelector picker = Dialog<BuddySelector>();
+				Assert.AreEqual("Logged in as: me", UI(() => Field<Label>(picker, "lbl_LogIn").Text));
+			});
+		}
+
+		[Test]
 		public void J10_OptionsShowTheStoredSettingsAndOkSetsTheNextNumber()
 		{
 			new AolIMSettings { PreferenceDirectory = _prefs, ImageNumber = 2, RememberMe = true }.WriteXmlSettings();

@@ -123,8 +123,9 @@ namespace AIMOutput {
             // backslash; the help path adds its own.
             var exeLocation = m_dirPackage.ToString() + "AIMTrayApplication.exe";
             // Each argument is quoted so paths with spaces reach the helper as three separate
-            // arguments: image, preferences folder, package folder.
-            var cl = "\"" + _fileLocation + "\" \"" + m_dirPrefs + "\" \"" + m_dirPackage + "\"";
+            // arguments: image, preferences folder, package folder. The package folder goes without
+            // its closing backslash, which would escape the closing quote; the helper adds its own.
+            var cl = "\"" + _fileLocation + "\" \"" + m_dirPrefs + "\" \"" + m_dirPackage.TrimEnd('\\') + "\"";
             // A helper that is not yet running is started bare first, and the sleep gives it time
             // to come up before the second launch hands over the file.
             if (Process.GetProcessesByName("AIMTrayApplication").Length == 0) {
@@ -159,6 +160,7 @@ namespace AIMOutput {
             var path = Registry.CurrentUser.OpenSubKey("Software\\TechSmith\\SnagIt", true);
 
             path.SetValue("Aimpath", m_dirPackage);
+            path.Close();
 
             if (!Directory.Exists(m_dirPrefs)) {
                 Directory.CreateDirectory(m_dirPrefs);
@@ -190,14 +192,17 @@ namespace AIMOutput {
 
             // The helper is told to close only when it is running and a path was recorded; the
             // value is deleted only in that case.
-            if ((Process.GetProcessesByName("AIMTrayApplication").Length > 0) && (location != "")) {
+            if ((Process.GetProcessesByName("AIMTrayApplication").Length > 0) && !string.IsNullOrEmpty(location)) {
                 var runFile = location + "AIMTrayApplication.exe";
                 var arguments = "\"close\"";
                 Process.Start(runFile,arguments);
                 // Waits for the helper to exit before uninstall goes on to remove its files.
-                Thread.Sleep(1000);
+                foreach (var helper in Process.GetProcessesByName("AIMTrayApplication")) {
+                    helper.WaitForExit();
+                }
                 path.DeleteValue("Aimpath");
             }
+            path.Close();
         }
     }
 }
