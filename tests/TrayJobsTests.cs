@@ -130,6 +130,20 @@ namespace Tests
 				Assert.IsTrue(File.Exists(Path.Combine(network, "inbox", "alice", "SnagItCapture3.png")));
 				UI(() => ClickLink(Field<LinkLabel>(first, "lnk_remove")));
 				Assert.AreEqual("ghost Error User is not capable of receiving files. @0", Rows());
+				// A resend whose row is removed before the sign-on completes leaves no resend pending.
+				Program.HandOver(new[] { Capture(prefs, "SnagItCapture4.png"), prefs, Package }, 5000);
+				picker = Dialog<BuddySelector>();
+				SetState(network, "alice", "offline");
+				Send(picker, "alice");
+				Wait(() => Rows().EndsWith("alice Error The specified buddy is not online. resend @53"));
+				UI(() => Program.FrmTransferManager.AIMApi.LogOut());
+				Wait(() => !Program.FrmTransferManager.AIMApi.IsLoggedIn);
+				FileTransferControl second = UI(() => (FileTransferControl)Program.FrmTransferManager.pnl_Container.Controls[1]);
+				UI(() => { ClickLink(second.lnk_resend); ClickLink(Field<LinkLabel>(second, "lnk_remove")); });
+				Wait(() => Program.FrmTransferManager.AIMApi.IsLoggedIn);
+				Program.HandOver(new[] { Capture(prefs, "SnagItCapture5.png"), prefs, Package }, 5000);
+				BuddySelector next = Dialog<BuddySelector>();
+				UI(() => next.Close());
 			});
 		}
 

@@ -176,6 +176,7 @@ namespace TrayApplication
             Options _dlg = new Options(_settings);
             Show();
             _dlg.ShowDialog();
+            _dlg.Dispose();
             return;
         }
 
@@ -406,11 +407,11 @@ namespace TrayApplication
                         continue;
                     }
                     ctrL.UpdateFileSession(fileSession);
-                    // Clearing the pending session once its row is found makes the next login
-                    // callback open the picker instead of resending.
-                    _fileSession = null;
                     break;
                 }
+                // Clearing the pending session, even when its row was removed meanwhile, makes the
+                // next login callback open the picker instead of resending.
+                _fileSession = null;
             }
             else
             {

@@ -62,6 +62,9 @@ namespace TrayApplication.API
 				return;
 			decimal soFarFileSize = (decimal)fileXfer.get_Property(AccFileXferProp.ACCFXP_SOFAR);
 			decimal totalFileSize = (decimal)fileXfer.get_Property(AccFileXferProp.ACCFXP_TOTALSIZE);
+			// A zero total, as for an empty file, gives no percentage, so that event is ignored too.
+			if (totalFileSize == 0)
+				return;
 			// Percentage is computed in decimal and truncated toward zero by the int cast, so 512
 			// of 2048 bytes gives 25, and 2047 of 2048 gives 99 rather than 100.
 			int num = (int)(soFarFileSize / totalFileSize * 100);
