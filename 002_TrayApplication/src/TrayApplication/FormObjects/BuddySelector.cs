@@ -130,12 +130,13 @@ namespace TrayApplication.FormObjects
 			// These images must stay in this order, because the node image indices below are
 			// positions in this list. The list keeps its own copies of the icons, and frees them when
 			// the dialog closes.
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "BuddyOnline.ico"))) imageList.Images.Add(icon);
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "BuddyAwayMsg.ico"))) imageList.Images.Add(icon);
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "BuddyOffline.ico"))) imageList.Images.Add(icon);
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "BuddyIdle.ico"))) imageList.Images.Add(icon);
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "Unkown.ico"))) imageList.Images.Add(icon);
-			using (Icon icon = new Icon(Path.Combine(_packageDir, "BuddyGroup.ico"))) imageList.Images.Add(icon);
+			foreach (string name in new[] { "BuddyOnline.ico", "BuddyAwayMsg.ico", "BuddyOffline.ico", "BuddyIdle.ico", "Unkown.ico", "BuddyGroup.ico" })
+			{
+				using (Icon icon = new Icon(Path.Combine(_packageDir, name)))
+				{
+					imageList.Images.Add(icon);
+				}
+			}
 			tv_BuddyList.ImageList = imageList;
 			List<string> groups;
 			// If groups or contacts cannot be fetched, the dialog closes without OK, which deletes
