@@ -2,8 +2,8 @@
 XBUILD = xbuild /nologo /verbosity:minimal
 
 all:
-	$(XBUILD) 002_TrayApplication/src/AIMTrayApplication/AIMTrayApplication.csproj
-	$(XBUILD) 001_AIMOutput/src/AIMOutput.csproj
+	$(XBUILD) src/AIMTrayApplication/AIMTrayApplication.csproj
+	$(XBUILD) src/AIMOutput/AIMOutput.csproj
 	$(XBUILD) stubs/CaptureHost/CaptureHost.csproj
 	gcc -shared -fPIC -o bin/libhhctrl.ocx.so stubs/win32/win32.c
 	gcc -shared -fPIC -o bin/libuser32.so stubs/win32/win32.c
