@@ -42,12 +42,11 @@ namespace AccCoreLib
 	public interface IAccUser { string Name { get; } object get_Property(AccUserProp Property); }
 	public interface IAccGroup { string Name { get; } int BuddyCount { get; } IAccUser GetBuddyByIndex(int Index); }
 	public interface IAccBuddyList { int GroupCount { get; } IAccGroup GetGroupByIndex(int Index); }
-	public interface IAccSecondarySessionManager { }
 	public interface IAccSecondarySession { }
 	public interface IAccFileXferSession : IAccSecondarySession { }
 	public interface IAccFileXfer { object get_Property(AccFileXferProp Property); }
 	public interface IAccInstance { }
-	public interface IAccFileXferManager : IAccSecondarySessionManager
+	public interface IAccFileXferManager
 	{
 		IAccFileXferSession Send(string User, string File, string Message, int Flags);
 	}

@@ -11,7 +11,7 @@ namespace TrayApplication.API
 		private bool _isLoggedIn;
 		private AolIMSettings _settings;
 		private bool _callContactFunc = false;
-		private AimApi.LogInCallBack _showContacts;
+		private LogInCallBack _showContacts;
 
 		[DllImport("acccore.dll", EntryPoint = "#111", PreserveSig = false)]
 		private static extern void AccCreateSession([MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.IDispatch)] out object session);
@@ -38,7 +38,7 @@ namespace TrayApplication.API
 		/// The callback is stored for session_OnBuddyListChange and is invoked only while
 		/// _callContactFunc is true.
 		/// </summary>
-		public AimApi(AolIMSettings Settings, AimApi.LogInCallBack ShowContactListFunc)
+		public AimApi(AolIMSettings Settings, LogInCallBack ShowContactListFunc)
 		{
 			this._settings = Settings;
 			this._showContacts = ShowContactListFunc;
@@ -46,7 +46,7 @@ namespace TrayApplication.API
 
 		private void session_OnSecStateChange(AccSession session, IAccSecondarySession piSecSession, AccSecondarySessionState State, AccResult hr)
 		{
-			FileTransferControl.TransferStatus status = FileTransferControl.TransferStatus.Error;
+			FileTransferControl.TransferStatus status;
 			string statusMessage = this.hrResultChecker(hr, out status);
 			// Status updates mapped to Initializing are not forwarded to the transfer manager, so
 			// the row keeps its previous state.
@@ -67,8 +67,8 @@ namespace TrayApplication.API
 				return;
 			// Percentage is computed in decimal and truncated toward zero by the int cast, so 512
 			// of 2048 bytes gives 25, and 2047 of 2048 gives 99 rather than 100.
-			int num = (int)(soFarFileSize / totalFileSize * 100);
-			Program.FrmTransferManager.UpdateTransferProgress(fileXferSession, num);
+			int percent = (int)(soFarFileSize / totalFileSize * 100);
+			Program.FrmTransferManager.UpdateTransferProgress(fileXferSession, percent);
 		}
 
 		private void session_OnInstanceChange(AccSession session, IAccInstance oldInstance, IAccInstance newInstance, AccInstanceProp prop)
@@ -76,7 +76,7 @@ namespace TrayApplication.API
 			// The session is locked only when a collector change leaves no other instances,
 			// matching the lock applied on sign-on in session_OnStateChange.
 			if (oldInstance != null && prop == AccInstanceProp.ACCINP_ISCOLLECTOR && ((Array)this._session.OtherInstances).Length == 0)
-				session.set_Property(AccSessionProp.ACCSSP_LOCKED, (object)"true");
+				session.set_Property(AccSessionProp.ACCSSP_LOCKED, "true");
 		}
 
 		/// <summary>
@@ -130,7 +130,6 @@ namespace TrayApplication.API
 
 		public bool SendFile(string SendToUser, string FileLocation)
 		{
-			IAccFileXferSession session = (IAccFileXferSession)null;
 			// The not-logged-in check comes before the try block, so this case returns false
 			// without adding a row to the transfer manager.
 			if (!this._isLoggedIn)
@@ -139,10 +138,10 @@ namespace TrayApplication.API
 			{
 				// Secondary manager type 3 is cast to the file transfer manager; the same id and
 				// cast are used in both SendFile overloads.
-				IAccFileXferManager secondaryManager = (IAccFileXferManager)(IAccSecondarySessionManager)this._session.GetSecondaryManager(3);
+				IAccFileXferManager secondaryManager = (IAccFileXferManager)this._session.GetSecondaryManager(3);
 				// The empty string and the 2 are passed to Send unchanged in both overloads, so
 				// changing one without the other makes the two paths send differently.
-				session = secondaryManager.Send(SendToUser, FileLocation, "", 2);
+				IAccFileXferSession session = secondaryManager.Send(SendToUser, FileLocation, "", 2);
 				Program.FrmTransferManager.AddFileTransfer(SendToUser, FileLocation, session);
 				return true;
 			}
@@ -152,9 +151,7 @@ namespace TrayApplication.API
 				// with a fixed message; any other COMException returns false without adding a row.
 				if (ex.ErrorCode == -2147220895)
 				{
-					FileTransferControl.TransferStatus status = FileTransferControl.TransferStatus.Error;
-					string statusMessage = "User is not capable of receiving files.";
-					Program.FrmTransferManager.AddBadFileTransfer(SendToUser, FileLocation, status, statusMessage);
+					Program.FrmTransferManager.AddBadFileTransfer(SendToUser, FileLocation, FileTransferControl.TransferStatus.Error, "User is not capable of receiving files.");
 				}
 			}
 			return false;
@@ -167,14 +164,12 @@ namespace TrayApplication.API
 		/// </summary>
 		public bool SendFile(string SendToUser, string FileLocation, ref IAccFileXferSession Session)
 		{
-			IAccFileXferSession session = (IAccFileXferSession)null;
 			if (!this._isLoggedIn)
 				return false;
 			try
 			{
-				IAccFileXferManager secondaryManager = (IAccFileXferManager)(IAccSecondarySessionManager)this._session.GetSecondaryManager(3);
-				session = secondaryManager.Send(SendToUser, FileLocation, "", 2);
-				Session = session;
+				IAccFileXferManager secondaryManager = (IAccFileXferManager)this._session.GetSecondaryManager(3);
+				Session = secondaryManager.Send(SendToUser, FileLocation, "", 2);
 				return true;
 			}
 			catch (COMException)
@@ -195,18 +190,18 @@ namespace TrayApplication.API
 			try
 			{
 				IAccBuddyList buddyList = this._session.BuddyList;
-				int groupCount = (int)buddyList.GroupCount;
-				for (int index1 = 0; index1 < groupCount; ++index1)
+				int groupCount = buddyList.GroupCount;
+				for (int groupIndex = 0; groupIndex < groupCount; ++groupIndex)
 				{
-					IAccGroup byIndex = buddyList.GetGroupByIndex(index1);
-					Console.WriteLine("{0}", (object)byIndex.Name);
-					int buddyCount = (int)byIndex.BuddyCount;
-					for (int index2 = 0; index2 < buddyCount; ++index2)
+					IAccGroup group = buddyList.GetGroupByIndex(groupIndex);
+					Console.WriteLine("{0}", group.Name);
+					int buddyCount = group.BuddyCount;
+					for (int buddyIndex = 0; buddyIndex < buddyCount; ++buddyIndex)
 					{
-						IAccUser buddyByIndex = byIndex.GetBuddyByIndex(index2);
+						IAccUser buddy = group.GetBuddyByIndex(buddyIndex);
 						// Each contact is tagged with its group name, so a contact listed in
 						// several groups appears once per group.
-						contacts.Add(new Buddy(buddyByIndex.Name, byIndex.Name, (AccUserState)buddyByIndex.get_Property(AccUserProp.ACCUP_USERSTATE)));
+						contacts.Add(new Buddy(buddy.Name, group.Name, (AccUserState)buddy.get_Property(AccUserProp.ACCUP_USERSTATE)));
 					}
 				}
 				return true;
@@ -229,7 +224,7 @@ namespace TrayApplication.API
 			try
 			{
 				IAccBuddyList buddyList = this._session.BuddyList;
-				int groupCount = (int)buddyList.GroupCount;
+				int groupCount = buddyList.GroupCount;
 				for (int index = 0; index < groupCount; ++index)
 					groups.Add(buddyList.GetGroupByIndex(index).Name);
 				return true;
@@ -259,7 +254,7 @@ namespace TrayApplication.API
 				this._isLoggedIn = true;
 				if (((Array)this._session.OtherInstances).Length != 0)
 					return;
-				session.set_Property(AccSessionProp.ACCSSP_LOCKED, (object)"true");
+				session.set_Property(AccSessionProp.ACCSSP_LOCKED, "true");
 			}
 			else if (!this._isLoggedIn && State == AccSessionState.ACCS_DISCONNECTED)
 			{
@@ -282,7 +277,7 @@ namespace TrayApplication.API
 
 		private void session_OnFileXferComplete(AccSession session, IAccFileXferSession fileXferSession, IAccFileXfer fileXfer, AccResult hr)
 		{
-			FileTransferControl.TransferStatus status = FileTransferControl.TransferStatus.Error;
+			FileTransferControl.TransferStatus status;
 			string statusMessage = this.hrResultChecker(hr, out status);
 			Program.FrmTransferManager.UpdateTransferStatus(fileXferSession, status, statusMessage);
 		}
@@ -296,11 +291,11 @@ namespace TrayApplication.API
 		private string hrResultChecker(AccResult hrResult, out FileTransferControl.TransferStatus status)
 		{
 			status = FileTransferControl.TransferStatus.Error;
-			string str = "";
+			string message = "";
 			switch (hrResult)
 			{
 				case AccResult.ACCERR_FILEXFER_TOOBIG:
-					str = "The file being sent is larger than AIM allows.";
+					message = "The file being sent is larger than AIM allows.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				// A cancelled transfer counts as Completed with no message, so the manager shows
@@ -309,179 +304,179 @@ namespace TrayApplication.API
 					status = FileTransferControl.TransferStatus.Completed;
 					break;
 				case AccResult.ACCERR_FILEXFER_NOTAFILE:
-					str = "The file being sent is corrupted.";
+					message = "The file being sent is corrupted.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BADFILE:
-					str = "The file being sent is invalid.";
+					message = "The file being sent is invalid.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BANNED:
-					str = "The file being sent has been banned by Aol.";
+					message = "The file being sent has been banned by Aol.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUSY:
-					str = "Too much server activity has caused the transfer to fail.";
+					message = "Too much server activity has caused the transfer to fail.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_NOTSIGNED:
-					str = "Please verify you are logged in.";
+					message = "Please verify you are logged in.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_HOSTERROR:
-					str = "The server returned an error.";
+					message = "The server returned an error.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_TIMEOUT:
-					str = "The file transfer timed out.";
+					message = "The file transfer timed out.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_DISABLED:
-					str = "File transfer has been disabled by the server.";
+					message = "File transfer has been disabled by the server.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_UNAVAILABLE:
-					str = "Transfering files is currently unavailable.";
+					message = "Transfering files is currently unavailable.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_RESTRICTED:
-					str = "Insufficient privileges prevented the file transfer from completing.";
+					message = "Insufficient privileges prevented the file transfer from completing.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_NOSUCHFILE:
-					str = "The file could not be found.";
+					message = "The file could not be found.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_READERROR:
-					str = "An attempt to read the file failed.";
+					message = "An attempt to read the file failed.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_DENIED:
-					str = "The server denied the file transfer request.";
+					message = "The server denied the file transfer request.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_NONETWORK:
-					str = "Could not acquire network address.";
+					message = "Could not acquire network address.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_DISKFULL:
-					str = "The operation failed because of insufficient space.";
+					message = "The operation failed because of insufficient space.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_CONNECTFAILED:
-					str = "Connection to the AIM server failed.";
+					message = "Connection to the AIM server failed.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_CONNECTLOST:
-					str = "The connection to the server was unexpectedly lost.";
+					message = "The connection to the server was unexpectedly lost.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYBLOCKED:
-					str = "The specified buddy is blocked by you.";
+					message = "The specified buddy is blocked by you.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYLACKCAP:
-					str = "The specified buddy's software does not support file transfers.";
+					message = "The specified buddy's software does not support file transfers.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYOFFLINE:
-					str = "The specified buddy is not online.";
+					message = "The specified buddy is not online.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYSAFECHAT:
-					str = "The specified buddy cannot accept the file transfer due to parental controls.";
+					message = "The specified buddy cannot accept the file transfer due to parental controls.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYISBOT:
-					str = "The specified buddy is a bot and cannot receive files.";
+					message = "The specified buddy is a bot and cannot receive files.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYDECLINED:
 					status = FileTransferControl.TransferStatus.Rejected;
-					str = "The specified buddy rejected the invitation.";
+					message = "The specified buddy rejected the invitation.";
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYNOTHERE:
-					str = "The specified buddy is away.";
+					message = "The specified buddy is away.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_SECURITY_FAILED:
-					str = "A common protocol could not be negotiated.";
+					message = "A common protocol could not be negotiated.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_SECURITY_FAILED_RETRY:
-					str = "Compatible security settings could not be negotiated.";
+					message = "Compatible security settings could not be negotiated.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_BUDDYBUSY:
-					str = "The selected buddy is busy.";
+					message = "The selected buddy is busy.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_TIMEDOUT:
-					str = "The file transfer timed out.";
+					message = "The file transfer timed out.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_EXPIRED:
-					str = "The file transfer exceeded the time limit.";
+					message = "The file transfer exceeded the time limit.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_FILEXFER_CANCELED_HOSTDOWN:
-					str = "The file transfer ended because the server is shutting down.";
+					message = "The file transfer ended because the server is shutting down.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_BADSIG:
-					str = "The digital signature was invalid.";
+					message = "The digital signature was invalid.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_EXPIRED:
-					str = "The supplied certificate is no longer valid.";
+					message = "The supplied certificate is no longer valid.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_UNKNOW_ISSUER:
-					str = "The certificate issuer is unknown.";
+					message = "The certificate issuer is unknown.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_CHAINING:
-					str = "The certificate does not correspond to a trusted root certificate.";
+					message = "The certificate does not correspond to a trusted root certificate.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_USAGE:
-					str = "The certificate is not usable for this purpose.";
+					message = "The certificate is not usable for this purpose.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_CERT_REVOKED:
-					str = "The certificate has been revoked.";
+					message = "The certificate has been revoked.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_HARDWARE_IN_USE:
-					str = "The necessary hardware is being used by another application.";
+					message = "The necessary hardware is being used by another application.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_PLUGIN_VETO:
-					str = "An AIM plugin prevented the action from completing.";
+					message = "An AIM plugin prevented the action from completing.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_PLUGIN_HANDLED:
-					str = "An AIM plugin processed the action internally.";
+					message = "An AIM plugin processed the action internally.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_LICENSE_INVALID_HOSTKEY:
-					str = "The key for this application is not a known key, or none was supplied. Please contact ObsaDex Support.";
+					message = "The key for this application is not a known key, or none was supplied. Please contact ObsaDex Support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_LICENSE_HIT_MAXIMUMS:
-					str = "The usage limits for this key have been hit. Please contact ObsaDex Support.";
+					message = "The usage limits for this key have been hit. Please contact ObsaDex Support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_LICENSE_EXPIRED:
-					str = "The key for the AOL AIM accessory has expired. Please contact ObsaDex Support.";
+					message = "The key for the AOL AIM accessory has expired. Please contact ObsaDex Support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_LICENSE_SUSPENDED:
-					str = "The key for the AOL AIM accessory has been suspended. Please contact ObsaDex Support.";
+					message = "The key for the AOL AIM accessory has been suspended. Please contact ObsaDex Support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				case AccResult.ACCERR_LICENSE_INVALID_KEY:
-					str = "The key for the AOL AIM accessory is invalid. Please contact ObsaDex Support.";
+					message = "The key for the AOL AIM accessory is invalid. Please contact ObsaDex Support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 				// Done, partial response and transfer complete all count as success and return an
@@ -492,11 +487,11 @@ namespace TrayApplication.API
 					status = FileTransferControl.TransferStatus.Completed;
 					break;
 				default:
-					str = "The file transfer could not be completed because of an error.\nPlease try again. If this error continues please consult support.";
+					message = "The file transfer could not be completed because of an error.\nPlease try again. If this error continues please consult support.";
 					status = FileTransferControl.TransferStatus.Error;
 					break;
 			}
-			return str;
+			return message;
 		}
 
 		public delegate void LogInCallBack();
