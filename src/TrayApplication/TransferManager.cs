@@ -119,7 +119,6 @@ namespace TrayApplication
             InitializeComponent();
             _settings = new AolIMSettings();
             _aimApi = new AimApi(_settings, LogInCallBack);
-            return;
         }
 
         /// <summary>
@@ -132,7 +131,6 @@ namespace TrayApplication
             Show();
             TopMost = false;
             WindowState = FormWindowState.Normal;
-            return;
         }
 
         private void showTransfersToolStripMenuItem_Click(object sender, EventArgs e)
@@ -141,7 +139,6 @@ namespace TrayApplication
             Show();
             TopMost = false;
             WindowState = FormWindowState.Normal;
-            return;
         }
 
         /// <summary>
@@ -160,54 +157,46 @@ namespace TrayApplication
                 // An empty preference directory skips the cleanup.
                 if (_settings.PreferenceDirectory != "")
                 {
-                    string[] strArrays = System.IO.Directory.GetFiles(_settings.PreferenceDirectory, "*.png");
-                    foreach (string file in strArrays)
+                    foreach (string file in Directory.GetFiles(_settings.PreferenceDirectory, "*.png"))
                     {
-                        System.IO.File.Delete(file);
+                        File.Delete(file);
                     }
                 }
             }
-            return;
         }
 
         private void optionsToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // The manager is shown first so it is visible behind the modal Options dialog.
-            Options _dlg = new Options(_settings);
+            Options dialog = new Options(_settings);
             Show();
-            _dlg.ShowDialog();
-            _dlg.Dispose();
-            return;
+            dialog.ShowDialog();
+            dialog.Dispose();
         }
 
         private void HelpToolStripMenuItem_Click(object sender, EventArgs e)
         {
             IntPtr handle = Handle;
-            string s = "";
             // The help file is looked for in the directory passed to SendFile, so help only opens
             // after a send has set _dirPath.
             if (!string.IsNullOrEmpty(_dirPath))
             {
-                s = _dirPath;
-                HtmlHelp(handle, s + "\\AIMOutputHelp.chm", 0, 0);
+                HtmlHelp(handle, _dirPath + "\\AIMOutputHelp.chm", 0, 0);
             }
             else
             {
                 MessageBox.Show("Unable to locate the help file.", "AIM Output Accessory Error");
             }
-            return;
         }
 
         private void btn_close_Click(object sender, EventArgs e)
         {
             Close();
-            return;
         }
 
         private void btn_Help_Click(object sender, EventArgs e)
         {
             HelpToolStripMenuItem_Click(sender, e);
-            return;
         }
 
         public void AddFileTransfer(string UserName, string FileLocation, IAccFileXferSession FileSession)
@@ -216,26 +205,24 @@ namespace TrayApplication
             // makes 53 * count an absolute slot, so with 2 rows the new one goes at Top 106.
             pnl_Container.AutoScrollPosition = new Point(0, 0);
             FileTransferControl newControl = new FileTransferControl(UserName, FileLocation, FileSession);
-            int num = 53;
+            int rowHeight = 53;
             int count = pnl_Container.Controls.Count;
-            newControl.Top = num * count;
+            newControl.Top = rowHeight * count;
             pnl_Container.Controls.Add(newControl);
-            return;
         }
 
         public void UpdateTransferProgress(IAccFileXferSession FileSession, int Value)
         {
-            foreach (FileTransferControl ctrL in pnl_Container.Controls)
+            foreach (FileTransferControl row in pnl_Container.Controls)
             {
                 // Rows are matched by reference to the session object, and every row holding that
                 // session is updated.
-                if ((object)ctrL.FileSession != (object)FileSession)
+                if (row.FileSession != FileSession)
                 {
                     continue;
                 }
-                ctrL.UpdateProgressBar(Value);
+                row.UpdateProgressBar(Value);
             }
-            return;
         }
 
 
@@ -245,28 +232,26 @@ namespace TrayApplication
             // A failed transfer has no session, so it cannot be resent and never matches the
             // update methods.
             FileTransferControl newControl = new FileTransferControl(UserName, FileLocation, null);
-            int num = 53;
+            int rowHeight = 53;
             int count = pnl_Container.Controls.Count;
-            newControl.Top = num * count;
+            newControl.Top = rowHeight * count;
             newControl.UpdateStatus(Status);
             newControl.SetErrorMessage(ErrorMessage);
             newControl.lnk_resend.Visible = false;
             pnl_Container.Controls.Add(newControl);
-            return;
         }
 
         public void UpdateTransferStatus(IAccSecondarySession FileSession, FileTransferControl.TransferStatus Status, string ErrorMessage)
         {
-            foreach (FileTransferControl ctrL in pnl_Container.Controls)
+            foreach (FileTransferControl row in pnl_Container.Controls)
             {
-                if ((object)ctrL.FileSession != (object)FileSession)
+                if (row.FileSession != FileSession)
                 {
                     continue;
                 }
-                ctrL.UpdateStatus(Status);
-                ctrL.SetErrorMessage(ErrorMessage);
+                row.UpdateStatus(Status);
+                row.SetErrorMessage(ErrorMessage);
             }
-            return;
         }
 
         /// <summary>
@@ -275,17 +260,16 @@ namespace TrayApplication
         /// </summary>
         public void RemoveTransfer(FileTransferControl FileTransferCont)
         {
-            int num = pnl_Container.Controls.IndexOf(FileTransferCont);
-            if (num >= 0)
+            int index = pnl_Container.Controls.IndexOf(FileTransferCont);
+            if (index >= 0)
             {
-                for (int i = num + 1; i < pnl_Container.Controls.Count; i++)
+                for (int i = index + 1; i < pnl_Container.Controls.Count; i++)
                 {
                     Control item = pnl_Container.Controls[i];
                     item.Top = item.Top - 53;
                 }
-                pnl_Container.Controls.RemoveAt(num);
+                pnl_Container.Controls.RemoveAt(index);
             }
-            return;
         }
 
         private void exitToolStripMenuItem_Click(object sender, EventArgs e)
@@ -296,7 +280,6 @@ namespace TrayApplication
                 _close = true;
                 Close();
             }
-            return;
         }
 
         /// <summary>
@@ -356,7 +339,6 @@ namespace TrayApplication
             {
                 MessageBox.Show("Unable to send the file since you are in the processing of logging in.", "AIM Output Accessory Error");
             }
-            return;
         }
 
         /// <summary>
@@ -384,7 +366,6 @@ namespace TrayApplication
                 _close = true;
                 Close();
             }
-            return;
         }
 
         /// <summary>
@@ -400,13 +381,13 @@ namespace TrayApplication
                 // The new session is swapped into the row that held the old one, so later progress
                 // and status updates find that row.
                 _aimApi.SendFile(_name, _fileLocation, ref fileSession);
-                foreach (FileTransferControl ctrL in pnl_Container.Controls)
+                foreach (FileTransferControl row in pnl_Container.Controls)
                 {
-                    if ((object)ctrL.FileSession != (object)_fileSession)
+                    if (row.FileSession != _fileSession)
                     {
                         continue;
                     }
-                    ctrL.UpdateFileSession(fileSession);
+                    row.UpdateFileSession(fileSession);
                     break;
                 }
                 // Clearing the pending session, even when its row was removed meanwhile, makes the
@@ -421,7 +402,6 @@ namespace TrayApplication
                 TopMost = false;
                 buddySelector.ShowDialog();
             }
-            return;
         }
 
         /// <summary>
@@ -474,7 +454,6 @@ namespace TrayApplication
                 trayIcon.Dispose();
             }
             base.Dispose(disposing);
-            return;
         }
 
         private void InitializeComponent()
@@ -494,9 +473,7 @@ namespace TrayApplication
             btn_Help = new Button();
             contextMenuStrip1.SuspendLayout();
             SuspendLayout();
-            ToolStripItemCollection items = contextMenuStrip1.Items;
-            ToolStripItem[] toolStripItemArray = new ToolStripItem[] { showTransfersToolStripMenuItem, toolStripSeparator2, optionsToolStripMenuItem, HelpToolStripMenuItem, toolStripSeparator1, exitToolStripMenuItem };
-            items.AddRange(toolStripItemArray);
+            contextMenuStrip1.Items.AddRange(new ToolStripItem[] { showTransfersToolStripMenuItem, toolStripSeparator2, optionsToolStripMenuItem, HelpToolStripMenuItem, toolStripSeparator1, exitToolStripMenuItem });
             contextMenuStrip1.Name = "contextMenuStrip1";
             contextMenuStrip1.Size = new Size(161, 104);
             showTransfersToolStripMenuItem.Name = "showTransfersToolStripMenuItem";
