@@ -80,8 +80,8 @@ namespace AIMOutput {
             ISnagItImageDocument imageDoc;
             ISnagItImageDocumentSave savableDoc;
 
-            imageDoc = ((object)doc) as ISnagItImageDocument;
-            savableDoc = ((object)imageDoc) as ISnagItImageDocumentSave;
+            imageDoc = doc as ISnagItImageDocument;
+            savableDoc = imageDoc as ISnagItImageDocumentSave;
             string fileLocation = "";
             if (!Directory.Exists(m_dirPrefs)) {
                 Directory.CreateDirectory(m_dirPrefs);
@@ -121,7 +121,7 @@ namespace AIMOutput {
             _fileLocation = SaveScreenCapture();
             // No separator is added here, so this relies on m_dirPackage already ending in a
             // backslash; the help path adds its own.
-            var exeLocation = m_dirPackage.ToString() + "AIMTrayApplication.exe";
+            var exeLocation = m_dirPackage + "AIMTrayApplication.exe";
             // Each argument is quoted so paths with spaces reach the helper as three separate
             // arguments: image, preferences folder, package folder. The package folder goes without
             // its closing backslash, which would escape the closing quote; the helper adds its own.
@@ -186,9 +186,8 @@ namespace AIMOutput {
 
         [ComVisible(true)]
         public void Uninstall() {
-            var location = "";
             var path = Registry.CurrentUser.OpenSubKey("Software\\TechSmith\\SnagIt", true);
-            location = (string)path.GetValue("Aimpath");
+            var location = (string)path.GetValue("Aimpath");
 
             // The helper is told to close only when it is running and a path was recorded; the
             // value is deleted only in that case.
