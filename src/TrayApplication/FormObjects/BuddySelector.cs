@@ -191,17 +191,17 @@ namespace TrayApplication.FormObjects
 		{
 			// Only level-1 nodes (contacts) may be selected, and one group node rejects the whole
 			// send. An empty selection passes, sends nothing and closes with OK.
-			bool flag = true;
+			bool onlyContacts = true;
 			foreach (TreeNode selectedNode in tv_BuddyList.SelectedNodes)
 			{
 				if (selectedNode.Level == 1)
 				{
 					continue;
 				}
-				flag = false;
+				onlyContacts = false;
 				break;
 			}
-			if (!flag)
+			if (!onlyContacts)
 			{
 				MessageBox.Show("Please verify you have selected only friends.", "AIM Output Accessory Error");
 				return;
