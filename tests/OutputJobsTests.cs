@@ -73,7 +73,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J8_MenuOffersSendOptionsAndHelp()
+		public void MenuOffersSendOptionsAndHelp()
 		{
 			XmlDocument menu = new XmlDocument();
 			menu.LoadXml(Load().GetOutputMenuData());
@@ -81,7 +81,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J9_SendSavesPngsUnderTheFirstFreeNumbersAndRecordsThePackage()
+		public void SendSavesPngsUnderTheFirstFreeNumbersAndRecordsThePackage()
 		{
 			new AolIMSettings { PreferenceDirectory = _prefs, ImageNumber = 3 }.WriteXmlSettings();
 			Capture(_prefs, "SnagItCapture3.png");
@@ -97,7 +97,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J9_SendFromAPackageFolderEndingInABackslashReachesTheRunningHelper()
+		public void SendFromAPackageFolderEndingInABackslashReachesTheRunningHelper()
 		{
 			Network();
 			new AolIMSettings { PreferenceDirectory = _prefs, RememberMe = true, UserName = "me", Password = "secret" }.WriteXmlSettings();
@@ -112,7 +112,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J10_OptionsShowTheStoredSettingsAndOkSetsTheNextNumber()
+		public void OptionsShowTheStoredSettingsAndOkSetsTheNextNumber()
 		{
 			new AolIMSettings { PreferenceDirectory = _prefs, ImageNumber = 2, RememberMe = true }.WriteXmlSettings();
 			CAIMOutput output = Load();
@@ -124,7 +124,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J11_HelpAsksTheViewerAndTerminateClosesItsWindow()
+		public void HelpAsksTheViewerAndTerminateClosesItsWindow()
 		{
 			File.WriteAllText(_package + "AIMOutputHelp.chm", "");
 			CAIMOutput output = Load();
@@ -139,7 +139,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J12_UninstallSeesNoHelperUnderMonoAndLeavesThePath()
+		public void UninstallSeesNoHelperUnderMonoAndLeavesThePath()
 		{
 			Load();
 			new CAIMPackage().Uninstall();

@@ -55,7 +55,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J1_BareStartShowsTheTrayMenuAndTheWindowOnlyHides()
+		public void BareStartShowsTheTrayMenuAndTheWindowOnlyHides()
 		{
 			Run(() =>
 			{
@@ -72,7 +72,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J2_HandedOverCaptureIsSentToTwoContactsAndExitAsksFirst()
+		public void HandedOverCaptureIsSentToTwoContactsAndExitAsksFirst()
 		{
 			string network = Network(), prefs = NewFolder();
 			string capture = Capture(prefs, "SnagItCapture0.png");
@@ -95,7 +95,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J3_WrongPasswordBringsTheLogInBackWithItsError()
+		public void WrongPasswordBringsTheLogInBackWithItsError()
 		{
 			Network();
 			string prefs = NewFolder();
@@ -112,7 +112,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J4_OfflineAndUnknownRecipientsFailResendAndRemoveWork()
+		public void OfflineAndUnknownRecipientsFailResendAndRemoveWork()
 		{
 			string network = Network(), prefs = NewFolder();
 			RememberMe(prefs);
@@ -148,7 +148,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J5_OptionsFromTheTrayMenuWriteTheSettingsFile()
+		public void OptionsFromTheTrayMenuWriteTheSettingsFile()
 		{
 			string prefs = NewFolder();
 			Run(() =>
@@ -170,7 +170,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J6_HelpNeedsASendFirstThenAsksTheViewer()
+		public void HelpNeedsASendFirstThenAsksTheViewer()
 		{
 			Network();
 			string prefs = NewFolder();
@@ -189,7 +189,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J7_CloseHandOverEndsTheHelperAndDeletesCaptures()
+		public void CloseHandOverEndsTheHelperAndDeletesCaptures()
 		{
 			string prefs = NewFolder();
 			string capture = Capture(prefs, "SnagItCapture0.png");
@@ -202,7 +202,7 @@ namespace Tests
 		}
 
 		[Test]
-		public void J7_CancellingTheFirstLogInEndsTheHelper()
+		public void CancellingTheFirstLogInEndsTheHelper()
 		{
 			Network();
 			string prefs = NewFolder();
